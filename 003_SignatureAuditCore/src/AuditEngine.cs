@@ -124,7 +124,7 @@ public sealed class AuditEngine
                 $"Kontrola dokončena: {_report.Items.Count} relevantních "
                 + $"souborů/chyb; přeskočeno {_report.SkippedNonExecutable} "
                 + $"ostatních dat; upozornění/chyb: "
-                + $"{_report.Items.Count(i => i.Severity != Severity.Ok)}.");
+                + $"{_report.Items.Count(i => i.Severity != Severity.Info)}.");
             return _report;
         }
         finally
@@ -141,7 +141,7 @@ public sealed class AuditEngine
     {
         ct.ThrowIfCancellationRequested();
         var info = FileInspector.Inspect(source.Path, source.DisplayName);
-        if (info.IsPe || info.IsMsi)
+        if (info.IsExecutable)
         {
             _progress?.Report($"Ověřuji podpis: {source.DisplayName} "
                               + $"[{_report.Items.Count + 1}]");
@@ -193,7 +193,9 @@ public sealed class AuditEngine
                     item.Detail = "Verzi souboru nelze načíst: " + e.Message + ". ";
                 }
             }
-            var result = SignatureVerifier.Verify(source.Path, _onlineRevocation);
+            var result = info.IsScript
+                         ? ScriptSignatureVerifier.Verify(source.Path)
+                         : SignatureVerifier.Verify(source.Path, _onlineRevocation);
             item.Signature = result.State;
             item.Signer = result.Signer;
             item.Issuer = result.Issuer;
@@ -477,7 +479,7 @@ public sealed class AuditEngine
     /// </summary>
     private static async Task<string> HashAsync(string path, CancellationToken token)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(stream, token);
         return Convert.ToHexString(hash);
     }

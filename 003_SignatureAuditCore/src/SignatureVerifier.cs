@@ -36,13 +36,13 @@ public static class SignatureVerifier
             data = new WinTrustNative.TrustData
             {
                 cbStruct = (uint)Marshal.SizeOf<WinTrustNative.TrustData>(),
-                dwUIChoice = WinTrustNative.WTD_UI_NONE,
+                dwUIChoice = WinTrustNative.UiNone,
                 fdwRevocationChecks = onlineRevocation
-                    ? WinTrustNative.WTD_REVOKE_WHOLECHAIN
-                    : WinTrustNative.WTD_REVOKE_NONE,
-                dwUnionChoice = WinTrustNative.WTD_CHOICE_FILE,
+                    ? WinTrustNative.RevocationWholeChain
+                    : WinTrustNative.RevocationNone,
+                dwUnionChoice = WinTrustNative.ChoiceFile,
                 pFile = fileInfoPtr,
-                dwStateAction = WinTrustNative.WTD_STATEACTION_VERIFY,
+                dwStateAction = WinTrustNative.StateVerify,
                 dwProvFlags = onlineRevocation ? 0x00000080u : 0x00001010u
             };
 
@@ -160,7 +160,7 @@ public static class SignatureVerifier
             {
                 // The same action GUID and data block must be passed back for
                 // WTD_STATEACTION_CLOSE to release the state.
-                data.dwStateAction = WinTrustNative.WTD_STATEACTION_CLOSE;
+                data.dwStateAction = WinTrustNative.StateClose;
                 try { WinTrustNative.WinVerifyTrust(IntPtr.Zero, ref action, ref data); }
                 catch (Exception)
                 {
@@ -206,11 +206,11 @@ public static class SignatureVerifier
             data = new WinTrustNative.TrustData
             {
                 cbStruct = (uint)Marshal.SizeOf<WinTrustNative.TrustData>(),
-                dwUIChoice = WinTrustNative.WTD_UI_NONE,
-                fdwRevocationChecks = WinTrustNative.WTD_REVOKE_NONE,
-                dwUnionChoice = WinTrustNative.WTD_CHOICE_FILE,
+                dwUIChoice = WinTrustNative.UiNone,
+                fdwRevocationChecks = WinTrustNative.RevocationNone,
+                dwUnionChoice = WinTrustNative.ChoiceFile,
                 pFile = fileInfoPtr,
-                dwStateAction = WinTrustNative.WTD_STATEACTION_VERIFY,
+                dwStateAction = WinTrustNative.StateVerify,
                 dwProvFlags = 0x00001010u
             };
 
@@ -247,7 +247,7 @@ public static class SignatureVerifier
             // call.
             if (data.hWVTStateData != IntPtr.Zero)
             {
-                data.dwStateAction = WinTrustNative.WTD_STATEACTION_CLOSE;
+                data.dwStateAction = WinTrustNative.StateClose;
                 try { WinTrustNative.WinVerifyTrust(IntPtr.Zero, ref action, ref data); }
                 catch (Exception)
                 {
