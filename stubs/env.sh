@@ -2,3 +2,5 @@
 stubs_dir="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 export PATH="$stubs_dir:$stubs_dir/build/bin:$PATH"
 export LD_LIBRARY_PATH="$stubs_dir/build/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export PSModulePath="$stubs_dir/powershell${PSModulePath:+:$PSModulePath}"
+export POWERSHELL_TELEMETRY_OPTOUT=1 POWERSHELL_UPDATECHECK=Off
