@@ -4,6 +4,7 @@ using System.Threading;
 using System.Linq;
 using System.Security.Cryptography;
 using SignatureAudit.Updates;
+using SignatureAudit.Updater;
 
 namespace SignatureAudit;
 
@@ -23,6 +24,7 @@ public sealed partial class MainForm : Form
     private int _unsignedCount;
     private int _warningCount;
     private bool _automaticUpdateChecked;
+    private bool _updaterStarted;
     private bool _configuringGridColumns;
 
     public MainForm()
@@ -61,7 +63,7 @@ public sealed partial class MainForm : Form
         bar.Controls.Add(_signatureFilter);
         bar.Controls.Add(_allFolders);
         splitContainer.Panel2.Controls.Add(bar);
-        bar.BringToFront();
+        bar.SendToBack();
     }
 
     private void BtnMsiAudit_Click(object? sender, EventArgs e)
@@ -164,7 +166,7 @@ public sealed partial class MainForm : Form
     private async void BtnScan_Click(object? sender, EventArgs e) => await StartScanAsync();
     private void BtnCancel_Click(object? sender, EventArgs e) => _scanCts?.Cancel();
     private void BtnAbout_Click(object? sender, EventArgs e)
-    { using var form = new AboutForm(this); form.ShowDialog(this); }
+    { using (var form = new AboutForm(this)) form.ShowDialog(this); if (_updaterStarted) Close(); }
 
     internal async Task CheckForUpdatesFromAboutAsync() => await CheckForUpdatesAsync(true);
 
@@ -199,7 +201,7 @@ public sealed partial class MainForm : Form
             else
                 lblStatus.Text = "Kontroluji aktualizace…";
 
-            var updateService = new UpdateService("https://updates.example/sw/signatureaudit/update.php");
+            var updateService = new UpdateService(Environment.GetEnvironmentVariable("SIGNATUREAUDIT_UPDATE_URL") ?? UpdateConfiguration.UpdateEndpointUrl);
             var info = await updateService.CheckAsync(progress);
 
             if (!string.IsNullOrWhiteSpace(info.Error))
@@ -252,9 +254,17 @@ public sealed partial class MainForm : Form
 
             CloseProgressForm(installProgressForm);
 
-            // The application closes only after the updater has been started.
+            // The application closes only after the updater has been started. Mono closes no form
+            // behind an open modal window and loses the quit request when Close runs inside a
+            // nested loop (a modal window, or DoEvents in UpdateProgressForm.Report). So an open
+            // "O programu" is closed and BtnAbout_Click then closes this window; otherwise it
+            // closes once the main loop is idle.
             if (didLaunchInstaller)
-                Close();
+            {
+                _updaterStarted = true;
+                var about = Application.OpenForms.OfType<AboutForm>().FirstOrDefault();
+                if (about is null) Application.Idle += (_, _) => Close(); else about.Close();
+            }
         }
         catch (Exception ex)
         {
@@ -386,7 +396,6 @@ public sealed partial class MainForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Vyberte adresář ke kontrole podpisů",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false
         };
 
@@ -587,7 +596,7 @@ public sealed partial class MainForm : Form
         // Only the Status column, index 0, gets coloured. The header row has index -1.
         if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
         if (gridFiles.Rows[e.RowIndex].DataBoundItem is not FileScanResult result) return;
-        var style = gridFiles.Rows[e.RowIndex].Cells[e.ColumnIndex].Style;
+        var style = e.CellStyle;
         style.Font = new Font(gridFiles.Font, FontStyle.Bold);
         style.Alignment = DataGridViewContentAlignment.MiddleCenter;
         style.ForeColor = result.IsSigned ? Color.ForestGreen : Color.Firebrick;

@@ -166,10 +166,11 @@ $json = $result | ConvertTo-Json -Compress
         var completed = await Task.WhenAny(waitTask, timeoutTask).ConfigureAwait(false);
 
         // On timeout the whole process tree is killed and the exception is recorded by
-        // InspectAsync as NotChecked.
+        // InspectAsync as NotChecked. A cancellation can also end up here, and is rethrown as such.
         if (completed != waitTask)
         {
             TryKill(process);
+            cancellationToken.ThrowIfCancellationRequested();
             throw new TimeoutException("Kontrola podpisu překročila časový limit.");
         }
 
@@ -246,7 +247,8 @@ $json = $result | ConvertTo-Json -Compress
         // Takes the first CN= component. For example, "CN=Foo, O=Bar" yields "Foo". A name without
         // CN= is returned whole.
         var commonName = distinguishedName
-            .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .Split(',', StringSplitOptions.RemoveEmptyEntries)
+            .Select(part => part.Trim())
             .FirstOrDefault(part => part.StartsWith("CN=", StringComparison.OrdinalIgnoreCase));
 
         return commonName is null

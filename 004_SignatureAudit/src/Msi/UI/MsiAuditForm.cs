@@ -23,7 +23,7 @@ public sealed class MsiAuditForm : Form
     private readonly ComboBox _signature = CreateCombo("Všechny podpisy", "Platně podepsané", "Nepodepsané", "Neplatné podpisy", "Nelze ověřit", "Podepsané bez razítka", "Podepsané s razítkem", "Nezkontrolované", "Vše mimo Valid");
     private readonly ComboBox _expiry = CreateCombo("Platnost certifikátu: vše", "Expirované", "Expirace do 30 dnů", "Expirace do 90 dnů", "Neznámá expirace");
     private readonly ComboBox _severity = CreateCombo("Všechny závažnosti", "Varování a chyby", "Jen chyby");
-    private readonly TextBox _search = new() { Width = 320, PlaceholderText = "Hledat soubor, vydavatele, verzi, původ…" };
+    private readonly TextBox _search = new() { Width = 320 };
     private CancellationTokenSource? _cts;
     private AuditReport? _report; private List<AuditItem> _visible = new(); private string _sortColumn = "Severity"; private bool _sortDescending = true;
     /// <summary>
@@ -207,9 +207,9 @@ public sealed class MsiAuditForm : Form
         // These counts cover all report items, not just the filtered rows. Only "Zobrazeno"
         // reflects the current filters.
         var signed = _report.Items.Count(i => i.Signature == SignatureState.Valid);
-        var unsigned = _report.Items.Count(i => i.Signature == SignatureState.NotSigned);
-        var invalid = _report.Items.Count(i => i.Signature == SignatureState.InvalidSignature);
-        var unknown = _report.Items.Count(i => i.Signature == SignatureState.UnknownError);
+        var unsigned = _report.Items.Count(i => i.Signature == SignatureState.Unsigned);
+        var invalid = _report.Items.Count(i => i.Signature == SignatureState.Invalid);
+        var unknown = _report.Items.Count(i => i.Signature == SignatureState.Unverifiable);
         var errors = _report.Items.Count(i => i.Severity == Severity.Error);
         _summary.Text = $"Prohledáno {_report.ScannedFiles:N0} souborů | Relevantních {_report.Items.Count:N0} | " +
             $"Zobrazeno {_visible.Count:N0} | Podepsané {signed} | Nepodepsané {unsigned} | " +
