@@ -3,7 +3,7 @@
 # stubs/build. Safe to run again.
 set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
-packages=(cabextract gcab osslsigncode openssl gcc pkg-config libmsi-dev msitools wixl mono-complete libgdiplus xvfb xauth php-cli libssl-dev)
+packages=(cabextract gcab osslsigncode openssl gcc pkg-config libmsi-dev libglib2.0-dev msitools wixl mono-complete libgdiplus xvfb xauth php-cli libssl-dev)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ "${#missing[@]}" -gt 0 ]; then
