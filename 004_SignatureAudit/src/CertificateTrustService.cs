@@ -1,6 +1,5 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using SignatureAudit.Core;
+using SignatureAudit.Updates;
 
 namespace SignatureAudit;
 
@@ -9,20 +8,14 @@ public sealed record CertificateTrustResult(bool Success, string Message, string
 public sealed class CertificateTrustService
 {
     /// <summary>
-    /// Adds the certificate that signs this program's file (the assembly of this class) to the
-    /// current user's Trusted Publishers store. An unsigned program or a store error gives Success false.
+    /// Adds the certificate that signs this program's file to the current user's Trusted
+    /// Publishers store. An unsigned program or a store error gives Success false.
     /// </summary>
     public CertificateTrustResult RegisterCurrentApplicationCertificate()
     {
-        X509Certificate2 certificate;
-        try
-        {
-            certificate = SignatureVerifier.ReadSigningCertificate(typeof(CertificateTrustService).Assembly.Location);
-        }
-        catch (CryptographicException)
-        {
+        var certificate = UpdateService.ReadRunningCertificate();
+        if (certificate is null)
             return new CertificateTrustResult(false, "Program není podepsán, není co registrovat.", null);
-        }
 
         using (certificate)
         {

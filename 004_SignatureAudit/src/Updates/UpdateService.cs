@@ -143,7 +143,7 @@ public sealed class UpdateService
     /// The certificate signing this program's file (the one RunningVersion is read from), or
     /// null when it is not signed.
     /// </summary>
-    private static X509Certificate2? ReadRunningCertificate()
+    internal static X509Certificate2? ReadRunningCertificate()
     {
         try
         {
