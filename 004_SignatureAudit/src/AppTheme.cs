@@ -306,8 +306,13 @@ public static class AppTheme
         var size = control.Font.SizeInPoints > 0 ? control.Font.SizeInPoints : FontSizeDefault;
         var style = GetPreservedFontStyle(control);
 
-        // Font is an ambient property. Assigning it explicitly on every node stops children from
-        // inheriting a parent's font that has not been replaced yet.
+        // Recurses depth-first before the parent's font is replaced, so each child reads its own
+        // original font, or the parent's original one it inherits.
+        foreach (Control child in control.Controls)
+            ApplyTypographyRecursive(child);
+
+        // Font is an ambient property. Every node gets its own font explicitly, so the children done
+        // above keep theirs instead of inheriting this one.
         control.Font = CreateFont(size, style);
 
         // DateTimePicker používá kromě obyčejného Font ještě CalendarFont.
@@ -326,11 +331,6 @@ public static class AppTheme
 
             dateTimePicker.CalendarFont = CreateFont(calendarSize, calendarStyle);
         }
-
-        // Recurses depth-first after the parent is done, so each child reads its own original font
-        // before it is replaced.
-        foreach (Control child in control.Controls)
-            ApplyTypographyRecursive(child);
     }
 
     private static FontStyle GetPreservedFontStyle(Control control)
@@ -549,8 +549,8 @@ public static class AppTheme
         // trims.
         var textRect = Rectangle.Inflate(e.Bounds, -8, 0);
         var text = e.Header?.Text ?? string.Empty;
-        // A new Font is created on each header paint.
-        var font = DefaultFont ?? SystemFonts.MessageBoxFont ?? new Font(FallbackFontFamily, 9f);
+        // A new Font is created on each header paint and disposed once the text is drawn.
+        using var font = DefaultFont ?? SystemFonts.MessageBoxFont ?? new Font(FallbackFontFamily, 9f);
 
         TextRenderer.DrawText(
             e.Graphics,

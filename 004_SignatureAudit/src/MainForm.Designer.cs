@@ -32,6 +32,7 @@ partial class MainForm
         if (disposing)
         {
             components?.Dispose();
+            _statusFont?.Dispose();
         }
 
         base.Dispose(disposing);

@@ -26,6 +26,7 @@ public sealed partial class MainForm : Form
     private bool _automaticUpdateChecked;
     private bool _updaterStarted;
     private bool _configuringGridColumns;
+    private Font? _statusFont;
 
     public MainForm()
     {
@@ -597,7 +598,7 @@ public sealed partial class MainForm : Form
         if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
         if (gridFiles.Rows[e.RowIndex].DataBoundItem is not FileScanResult result) return;
         var style = e.CellStyle;
-        style.Font = new Font(gridFiles.Font, FontStyle.Bold);
+        style.Font = _statusFont ??= new Font(gridFiles.Font, FontStyle.Bold);
         style.Alignment = DataGridViewContentAlignment.MiddleCenter;
         style.ForeColor = result.IsSigned ? Color.ForestGreen : Color.Firebrick;
     }

@@ -154,6 +154,7 @@ $json = $result | ConvertTo-Json -Compress
         // The path travels in an environment variable, so the file name is never part of the
         // script text and needs no quoting. It must be set before Start.
         process.StartInfo.Environment["SIGCHECK_PATH"] = filePath;
+        cancellationToken.ThrowIfCancellationRequested();
         process.Start();
 
         // Both streams are drained concurrently before waiting. Otherwise a full stderr or stdout
@@ -166,8 +167,9 @@ $json = $result | ConvertTo-Json -Compress
         var completed = await Task.WhenAny(waitTask, timeoutTask).ConfigureAwait(false);
 
         // On timeout the whole process tree is killed and the exception is recorded by
-        // InspectAsync as NotChecked. A cancellation can also end up here, and is rethrown as such.
-        if (completed != waitTask)
+        // InspectAsync as NotChecked. A cancellation, whichever task it ends first, kills the tree
+        // too and is rethrown as such.
+        if (completed != waitTask || waitTask.IsCanceled)
         {
             TryKill(process);
             cancellationToken.ThrowIfCancellationRequested();
