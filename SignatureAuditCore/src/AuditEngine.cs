@@ -337,7 +337,7 @@ public sealed class AuditEngine
         }
 
         var binaryDir = NewFolder("binary-streams");
-        var ssubDir = NewFolder("ole-streams");
+        var streamsDir = NewFolder("ole-streams");
         // One hash set spans both Binary and _Streams, so the same bytes exported twice are queued
         // only once. Whichever table came first keeps the entry.
         var contentHashes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -371,7 +371,7 @@ public sealed class AuditEngine
                 // Binary is a subset of the same OLE storage, not separate bytes.
                 if (!contentHashes.Add(hash)) { File.Delete(path); return; }
                 QueueStream(source, name, path, "_Streams");
-            }, ssubDir, ct);
+            }, streamsDir, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
