@@ -128,7 +128,7 @@ public sealed partial class MainForm : Form
         float fillWeight,
         DataGridViewAutoSizeColumnMode autoSizeMode = DataGridViewAutoSizeColumnMode.Fill)
     {
-        var column = new DataGridViewTextBoxColumn
+        return new DataGridViewTextBoxColumn
         {
             Name = name,
             DataPropertyName = dataPropertyName,
@@ -140,8 +140,6 @@ public sealed partial class MainForm : Form
             FillWeight = fillWeight,
             AutoSizeMode = autoSizeMode
         };
-
-        return column;
     }
 
     private void SetGridDataSource(object dataSource)
