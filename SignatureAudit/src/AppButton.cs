@@ -14,7 +14,7 @@ public class AppButton : Button
 {
     private bool _hovered;
     private bool _pressed;
-    private int _borderRadius = 10;
+    private int _borderRadius = AppTheme.ButtonRadius;
     private AppButtonKind _kind = AppButtonKind.Secondary;
 
     [Category("Appearance")]
@@ -39,7 +39,7 @@ public class AppButton : Button
     }
 
     [Category("Appearance")]
-    [DefaultValue(10)]
+    [DefaultValue(AppTheme.ButtonRadius)]
     public int BorderRadius
     {
         get => _borderRadius;
@@ -286,8 +286,8 @@ public class AppButton : Button
         // 10.
         BorderRadius = Kind == AppButtonKind.Navigation
             || Kind == AppButtonKind.NavigationActive
-                ? 12
-                : 10;
+                ? AppTheme.NavigationButtonRadius
+                : AppTheme.ButtonRadius;
     }
 
     private static Color AppButtonDisabledBackColor(AppThemeDefinition theme)

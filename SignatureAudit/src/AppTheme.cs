@@ -184,11 +184,7 @@ public static class AppTheme
     public static Font SmallFont => CreateFont(FontSizeSmall);
     public static Font MediumFont => CreateFont(FontSizeMedium);
     public static Font TitleFont => CreateFont(FontSizeTitle, FontStyle.Bold);
-    /// <summary>
-    /// This uses a literal 9.5 rather than FontSizeButton. The two are equal today, so changing the
-    /// constant alone leaves button text size unchanged.
-    /// </summary>
-    public static Font ButtonFont => CreateFont(9.5f);
+    public static Font ButtonFont => CreateFont(FontSizeButton);
 
     public static Color Accent => Current.PrimaryColor;
     public static Color AccentSoft => Current.SidebarSelectedBackColor;

@@ -686,7 +686,7 @@ public sealed partial class MainForm : Form
         AppTheme.ApplyVisuals(this);
         Text = "SignatureAudit — Ověření podpisu a časového razítka";
 
-        lblDescription.Font = AppTheme.CreateFont(10.5f);
+        lblDescription.Font = AppTheme.CreateFont(AppTheme.FontSizeMedium);
         lblDescription.ForeColor = AppTheme.Muted;
         lblStatus.ForeColor = AppTheme.Muted;
 
@@ -726,7 +726,7 @@ public sealed partial class MainForm : Form
         gridFiles.AlternatingRowsDefaultCellStyle.SelectionForeColor = AppTheme.Current.SidebarSelectedTextColor;
         gridFiles.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(241, 245, 249);
         gridFiles.ColumnHeadersDefaultCellStyle.ForeColor = AppTheme.Text;
-        gridFiles.ColumnHeadersDefaultCellStyle.Font = AppTheme.CreateFont(9.5f, FontStyle.Bold);
+        gridFiles.ColumnHeadersDefaultCellStyle.Font = AppTheme.CreateFont(AppTheme.FontSizeDefault, FontStyle.Bold);
         gridFiles.ColumnHeadersDefaultCellStyle.Padding = new Padding(4, 0, 4, 0);
         gridFiles.RowTemplate.Height = 30;
     }

@@ -43,7 +43,9 @@ public static class SignatureVerifier
                 dwUnionChoice = WinTrustNative.ChoiceFile,
                 pFile = fileInfoPtr,
                 dwStateAction = WinTrustNative.StateVerify,
-                dwProvFlags = onlineRevocation ? 0x00000080u : 0x00001010u
+                dwProvFlags = onlineRevocation
+                    ? WinTrustNative.RevocationCheckChainExcludeRoot
+                    : WinTrustNative.CacheOnlyUrlRetrieval | WinTrustNative.RevocationCheckNone
             };
 
             // WTD_STATEACTION_VERIFY keeps state data alive after the call so signer details can
@@ -211,7 +213,7 @@ public static class SignatureVerifier
                 dwUnionChoice = WinTrustNative.ChoiceFile,
                 pFile = fileInfoPtr,
                 dwStateAction = WinTrustNative.StateVerify,
-                dwProvFlags = 0x00001010u
+                dwProvFlags = WinTrustNative.CacheOnlyUrlRetrieval | WinTrustNative.RevocationCheckNone
             };
 
             int result = WinTrustNative.WinVerifyTrust(IntPtr.Zero, ref action, ref data);

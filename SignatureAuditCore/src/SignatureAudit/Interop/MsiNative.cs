@@ -9,7 +9,7 @@ namespace SignatureAudit.Interop;
 /// </summary>
 internal static class MsiNative
 {
-    private const uint NoMoreItems = 259, MoreData = 234;
+    internal const uint NoMoreItems = 259, MoreData = 234;
 
     [DllImport("msi.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     private static extern uint MsiOpenDatabaseW(string path, IntPtr persist, out uint database);
