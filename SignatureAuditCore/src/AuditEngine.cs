@@ -411,10 +411,10 @@ public sealed class AuditEngine
     private void QueueStream(FileSource msi, string streamName, string saved, string table)
     {
         _embeddedStreamNames.Add(streamName);
-        var signature = FileInspector.Inspect(saved, streamName);
-        var extension = signature.IsPe
-                        ? (signature.IsDll ? ".dll" : ".exe")
-                        : signature.IsCab ? ".cab"
+        var info = FileInspector.Inspect(saved, streamName);
+        var extension = info.IsPe
+                        ? (info.IsDll ? ".dll" : ".exe")
+                        : info.IsCab ? ".cab"
                         : Path.GetExtension(streamName);
         // Stream names without a usable extension, or with one longer than 10 characters, are
         // saved as .bin.
